@@ -13,10 +13,7 @@ namespace PdfiumPrinter {
         }
 
         public void Print(string filePath, short numberOfCopies, string documentName) {
-            var psi = new ProcessStartInfo("lp") {
-                RedirectStandardError = true,
-                RedirectStandardOutput = true
-            };
+            var psi = new ProcessStartInfo("lp") { RedirectStandardError = true };
             if (printerName != null) {
                 psi.ArgumentList.Add("-d");
                 psi.ArgumentList.Add(printerName);
@@ -26,10 +23,8 @@ namespace PdfiumPrinter {
             psi.ArgumentList.Add("-t");
             psi.ArgumentList.Add(documentName);
             psi.ArgumentList.Add("-s");
-            psi.ArgumentList.Add("--");
             psi.ArgumentList.Add(filePath);
             using var lp = Process.Start(psi);
-            lp.StandardOutput.ReadToEnd();
             var error = lp.StandardError.ReadToEnd();
             lp.WaitForExit();
             if (lp.ExitCode != 0) {
