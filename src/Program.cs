@@ -157,8 +157,7 @@ class Program {
                     if (usePrinterHash && printerMap != null) {
                         if (printerMap.ContainsKey(pn)) {
                             pn = printerMap[pn];
-                            var installedPrinters = new System.Drawing.Printing.PrintDocument();
-                            if (!PrinterSettings.InstalledPrinters.Cast<string>().ToArray().Contains(pn)) {
+                            if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(pn)) {
                                 logger.Error("指定のプリンタはインストールされていません: {0}", pn);
                                 logger.Debug("デフォルトプリンタを使用");
                                 // An empty name makes the default printer be used instead of
@@ -201,7 +200,7 @@ class Program {
 
         // complete 配下のファイルを一定時間経過後に削除
 
-        var completeFiles = (new DirectoryInfo(errDir)).GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
+        var completeFiles = new DirectoryInfo(errDir).GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
         var now = DateTime.Now;
         for (int i = 0; i < completeFiles.Count; i++) {
             var completeFile = completeFiles[i];
