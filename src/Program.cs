@@ -76,13 +76,13 @@ class Program {
         var downloadSection = iniConfig.GetSection(DownloadSectionKey);
         // When the Download section is missing, an empty dictionary keeps the lookup below from
         // failing on null.
-        var dir = downloadSection.Get<Dictionary<string, string>>() ?? new Dictionary<string, string>();
+        var downloadSettings = downloadSection.Get<Dictionary<string, string>>() ?? new Dictionary<string, string>();
 
         string downloads = "";
         // The configured location is used only when that folder exists; otherwise the user's
         // Downloads folder is used.
-        if (dir.ContainsKey(DownloadLocationKey)) {
-            string dlVal = dir[DownloadLocationKey];
+        if (downloadSettings.ContainsKey(DownloadLocationKey)) {
+            string dlVal = downloadSettings[DownloadLocationKey];
             if (Directory.Exists(dlVal)) {
                 downloads = dlVal;
             }
@@ -94,13 +94,13 @@ class Program {
         }
 
         string outDir = Path.Join(downloads, "SymetraCloudExtensionTmp", "print");
-        string errDir = Path.Join(downloads, "SymetraCloudExtensionTmp", "complete");
+        string completeDir = Path.Join(downloads, "SymetraCloudExtensionTmp", "complete");
 
         // A failure here is only logged; if the folders are still missing, the scans below will
         // throw.
         try {
             Directory.CreateDirectory(outDir);
-            Directory.CreateDirectory(errDir);
+            Directory.CreateDirectory(completeDir);
         } catch (Exception e2) {
             logger.Error("フォルダ生成エラー: {0}", e2.ToString());
         }
@@ -136,7 +136,7 @@ class Program {
 
             string fileFullPath = target.FullName;
             var fileName = Path.GetFileName(fileFullPath);
-            var completePath = Path.Join(errDir, fileName);
+            var completePath = Path.Join(completeDir, fileName);
 
             try {
                 // The file is moved into the complete folder before printing, so it leaves the
@@ -200,7 +200,7 @@ class Program {
 
         // complete 配下のファイルを一定時間経過後に削除
 
-        var completeFiles = new DirectoryInfo(errDir).GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
+        var completeFiles = new DirectoryInfo(completeDir).GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
         var now = DateTime.Now;
         for (int i = 0; i < completeFiles.Count; i++) {
             var completeFile = completeFiles[i];
