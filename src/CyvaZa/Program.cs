@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using NLog;
 using PdfiumPrinter;
-using static System.Environment;
 
 namespace CyvaZa
 {
@@ -25,8 +24,8 @@ namespace CyvaZa
 
             Logger logger = LogManager.GetCurrentClassLogger();
 
-            var strPrintFolder = System.IO.Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "SymetraCloudExtensionTmp", "print");
-            var strCompleteFolder = System.IO.Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "SymetraCloudExtensionTmp", "complete");
+            var strPrintFolder = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "SymetraCloudExtensionTmp", "print");
+            var strCompleteFolder = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "SymetraCloudExtensionTmp", "complete");
 
             var printFolder = new DirectoryInfo(strPrintFolder);
             // Holds files whose move failed, so the loop skips them on later passes instead of
@@ -34,7 +33,7 @@ namespace CyvaZa
             var locked = new HashSet<string>();
             while (true)
             {
-                var list = printFolder.GetFiles("*.pdf").OrderBy(f => f.Name).ToList(); ;
+                var list = printFolder.GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
 
                 if (list.Count == 0)
                 {
@@ -59,7 +58,7 @@ namespace CyvaZa
 
                 var strFullname = target.FullName;
                 var strName = Path.GetFileName(strFullname);
-                var strCompleteFile = System.IO.Path.Join(strCompleteFolder, strName);
+                var strCompleteFile = Path.Join(strCompleteFolder, strName);
 
                 try
                 {
@@ -70,7 +69,7 @@ namespace CyvaZa
                     // Expects four '&'-separated parts, e.g. "a&Office&2&b.pdf" prints 2 copies on
                     // "Office". Files with any other part count are moved but not printed.
                     var arr = strName.Split("&");
-                    short u = 1;
+                    short copies = 1;
                     PdfPrinter pdfPrinter = null;
                     if (arr.Length == 4)
                     {
@@ -86,14 +85,14 @@ namespace CyvaZa
                         }
 
                         // A copy count that is not a valid short keeps the default of 1.
-                        if (short.TryParse(arr[2], out var u2))
+                        if (short.TryParse(arr[2], out var parsedCopies))
                         {
-                            u = u2;
+                            copies = parsedCopies;
                         }
 
                         try
                         {
-                            pdfPrinter.Print(strCompleteFile, u, strName);
+                            pdfPrinter.Print(strCompleteFile, copies, strName);
                         }
                         catch (Exception ex)
                         {
@@ -101,7 +100,7 @@ namespace CyvaZa
                         }
                     }
                 }
-                catch (System.IO.IOException)
+                catch (IOException)
                 {
                     locked.Add(strFullname);
                 }
@@ -111,8 +110,7 @@ namespace CyvaZa
             var completeList = completeFolder.GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
 
             var now = DateTime.Now;
-            var n = completeList.Count - 1;
-            for (var i = n; i >= 0; i--)
+            for (var i = completeList.Count - 1; i >= 0; i--)
             {
                 var f = completeList[i];
                 // Uses creation time, e.g. a file created 90 minutes ago gives 1.5 and is deleted.
