@@ -125,7 +125,7 @@ class Program {
             // 印刷対象を選定する
             var files = od.GetFiles("*.pdf").OrderBy(f => f.Name).ToList();
             if (files.Count == 0) break;
-            FileInfo? target = null;
+            FileInfo target = null;
             // holdでないファイルを探す
             foreach (var f in files) {
                 if (notTarget.Contains(f.FullName)) continue;
